@@ -191,7 +191,7 @@ internal sealed class SolusPowerOperations
         {
             // The mark is recorded before the container is touched. Start and reboot refuse once
             // it is set, even if the power-off below fails.
-            await _marks.SetAsync(server.Id, SolusMark.Suspended, isSet: true, ct);
+            await _marks.SetAsync(server.Id, SolusMark.Suspended, present: true, ct);
             changed = true;
         }
 
@@ -249,7 +249,7 @@ internal sealed class SolusPowerOperations
 
         // Only the mark is cleared. No call reaches the container, so it stays off until the
         // client starts it.
-        await _marks.SetAsync(server.Id, SolusMark.Suspended, isSet: false, ct);
+        await _marks.SetAsync(server.Id, SolusMark.Suspended, present: false, ct);
 
         _logger.LogInformation("SolusVM server of service {ServiceId} unsuspended.", service.ServiceId);
         return PanelActionResult.Done();

@@ -46,10 +46,10 @@ public static class SolusErrors
     ///     Only access denial and rejection become refusal reasons; every other failure surfaces as a
     ///     system error via <see cref="SolusApiException"/>.
     /// </remarks>
-    public static Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason ToRefusal(SolusFailure failure) => failure switch
+    public static global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason ToRefusal(this SolusFailure failure) => failure switch
     {
-        SolusFailure.AccessDenied => Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.CredentialRejected,
-        SolusFailure.Rejected => Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.NameTaken,
+        SolusFailure.AccessDenied => global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.CredentialRejected,
+        SolusFailure.Rejected => global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.NameTaken,
         _ => throw new SolusApiException(
             SolusApiFailureKind.Unexpected,
             "the panel answered something that is no refusal where a refusal was expected"),

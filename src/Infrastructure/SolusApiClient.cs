@@ -208,6 +208,21 @@ internal sealed class SolusApiClient : ISolusApi
             : SolusResult<VirtualServerRootPassword>.Accept(new VirtualServerRootPassword(next));
     }
 
+    public async Task<SolusResult<VirtualServerConsole>> OpenConsoleAsync(int id, CancellationToken ct)
+    {
+        var answer = await _sender.SendAsync<SolusConsoleEnvelopeWire>(
+            SolusCall.Post("open console", SolusPaths.ServerAction(id, "vnc_up")), ct).ConfigureAwait(false);
+        if (answer.Failure is { } failure)
+        {
+            return SolusResult<VirtualServerConsole>.Fail(failure);
+        }
+
+        var url = answer.Value.Data?.Url;
+        return string.IsNullOrEmpty(url)
+            ? throw new SolusApiException(SolusApiFailureKind.Unexpected, "open console", "the answer holds no address")
+            : SolusResult<VirtualServerConsole>.Accept(new VirtualServerConsole(url));
+    }
+
     private static KeyValuePair<string, string> PageArgument(int page) =>
         new("page", SolusIds.Format(page));
 

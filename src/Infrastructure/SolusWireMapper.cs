@@ -28,7 +28,7 @@ internal static class SolusWireMapper
 
     /// <summary>
     /// Maps one server (by id and name) into the Domain model, or null when the instance has no
-    /// identity. Status collapses through the stable enum; IsProcessing becomes IsBusy, defaulting
+    /// identity. Status collapses through the stable enum; IsProcessing defaults to
     /// false when absent. The plan id comes from the nested plan reference. Primary addresses are
     /// the entry marked primary, otherwise the first; absent or blank entries read null so a partial
     /// row still renders the rest.
@@ -60,19 +60,19 @@ internal static class SolusWireMapper
 
         double? cpu = wire.Usage?.Cpu is { } cpuPercent && cpuPercent >= 0 && cpuPercent <= MaxCpuPercent ? cpuPercent : null;
         return new SolusServer(
-            id: id,
-            name: wire.Name,
-            description: wire.Description,
-            status: SolusStatuses.Read(wire.Status),
-            isBusy: wire.IsProcessing == true,
-            operatingSystemId: wire.Plan?.Id,
-            primaryIpv4: string.IsNullOrEmpty(primaryIpv4) ? null : primaryIpv4,
-            primaryIpv6: string.IsNullOrEmpty(primaryIpv6) ? null : primaryIpv6,
-            memoryBytes: wire.Specifications?.Ram,
-            diskBytes: wire.Specifications?.Disk is { } disk ? disk * BytesPerGib : null,
-            cpuUsagePercent: cpu,
-            bandwidthUsedBytes: bandwidth,
-            diskUsedBytes: wire.Usage?.Disk?.ActualSize);
+            Id: id,
+            Name: wire.Name,
+            Description: wire.Description,
+            Status: SolusStatuses.Read(wire.Status),
+            IsProcessing: wire.IsProcessing == true,
+            PlanId: wire.Plan?.Id,
+            Ipv4Address: string.IsNullOrEmpty(primaryIpv4) ? null : primaryIpv4,
+            Ipv6Address: string.IsNullOrEmpty(primaryIpv6) ? null : primaryIpv6,
+            MemoryBytes: wire.Specifications?.Ram,
+            DiskBytes: wire.Specifications?.Disk is { } disk ? disk * BytesPerGib : null,
+            CpuPercent: cpu,
+            TrafficBytes: bandwidth,
+            DiskUsedBytes: wire.Usage?.Disk?.ActualSize);
     }
 
     /// <summary>
@@ -100,7 +100,7 @@ internal static class SolusWireMapper
         var plans = (wire.Data ?? Array.Empty<SolusPlanWire>())
             .Where(plan => plan.Id is > 0 && plan.IsVisible != false)
             .Select(plan => new VirtualServerPlan(
-                Id: SolusIds.Format(plan.Id!.Value),
+                Name: SolusIds.Format(plan.Id!.Value),
                 CpuCores: plan.Params?.Vcpu,
                 MemoryBytes: plan.Params?.Ram,
                 DiskBytes: plan.Params?.Disk is { } disk ? disk * BytesPerGib : null)

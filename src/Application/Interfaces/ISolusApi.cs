@@ -59,4 +59,9 @@ public interface ISolusApi
     Task<SolusResult> ReinstallAsync(int id, int osVersionId, string userData, CancellationToken ct);
 
     Task<SolusResult<VirtualServerRootPassword>> ResetPasswordAsync(int id, CancellationToken ct);
+
+    /// <summary>
+    /// Opens a VNC console on the server and answers where it is reached.
+    /// </summary>
+    Task<SolusResult<VirtualServerConsole>> OpenConsoleAsync(int id, CancellationToken ct);
 }

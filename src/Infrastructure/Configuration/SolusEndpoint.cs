@@ -39,7 +39,7 @@ public sealed class SolusEndpoint
     /// </summary>
     /// <param name="server">The panel the spec names; its protocol must be the secure one.</param>
     /// <returns>The endpoint, or <c>null</c> where any coordinate is unusable.</returns>
-    public static SolusEndpoint? TryCreate(Hostpanel.Sdk.Plugins.Provisioning.PanelServerConnection server)
+    public static SolusEndpoint? TryCreate(global::Hostpanel.Sdk.Plugins.Provisioning.PanelServerConnection server)
     {
         // The token must be non-blank before its characters are scanned. The short-circuit makes
         // the null-forgiving read below safe only after that check passes.
