@@ -32,9 +32,11 @@ public sealed class PinnedTransport(string certificateFile) : IPanelTransport
 {
     private readonly X509Certificate2 _pinned = X509Certificate2.CreateFromPem(File.ReadAllText(certificateFile));
 
-    public HttpClient CreateClient() => new(new HttpClientHandler
+    public HttpClient CreateClient() => new(Handler());
+
+    public HttpClientHandler Handler() => new()
     {
         ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
             certificate is not null && certificate.RawData.AsSpan().SequenceEqual(_pinned.RawData),
-    });
+    };
 }
