@@ -31,7 +31,7 @@ internal sealed class SolusSender
         _time = time;
     }
 
-    /// <summary>Sends a request whose answer body is not read.</summary>
+    /// <summary>Sends a request whose answer body is not parsed.</summary>
     public async Task<SolusResult> SendAsync(SolusCall call, CancellationToken ct)
     {
         var (failure, _) = await ExchangeAsync(call, ct).ConfigureAwait(false);
