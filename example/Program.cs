@@ -89,15 +89,15 @@ async Task<object> RunAsync(string[] words)
     }
 }
 
-// A result prints as itself, and each list it holds one item a line.
-static string Show(object result)
+// A result prints as itself, and each list it holds one item a line, indented under it.
+static string Show(object result, string indent = "")
 {
-    var lines = new List<string> { result.ToString()! };
+    var lines = new List<string> { indent + result };
     foreach (var property in result.GetType().GetProperties())
     {
-        if (property.GetValue(result) is IEnumerable items and not string)
+        if (result is not string && property.GetValue(result) is IEnumerable items and not string)
         {
-            lines.AddRange(items.Cast<object>().Select(item => "  " + item));
+            lines.AddRange(items.Cast<object>().Select(item => Show(item, indent + "  ")));
         }
     }
 
