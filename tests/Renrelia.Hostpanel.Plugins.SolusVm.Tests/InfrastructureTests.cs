@@ -72,6 +72,18 @@ public sealed class InfrastructureTests
     }
 
     [Fact]
+    public async Task A_plan_listing_drops_an_id_seen_on_an_earlier_page_but_keeps_plans_that_share_a_name()
+    {
+        var panel = FakePanel.Answering(request => (HttpStatusCode.OK, request.RequestUri!.Query.EndsWith("page=1")
+            ? "{\"data\":[{\"id\":1,\"name\":\"Small\"},{\"id\":2,\"name\":\"Small\"}],\"links\":{\"next\":\"more\"}}"
+            : "{\"data\":[{\"id\":2,\"name\":\"Small\"}]}"));
+
+        var plans = await Client(panel).ListPlansAsync(default);
+
+        Assert.Equal(["1", "2"], plans.Value!.Select(plan => plan.Name));
+    }
+
+    [Fact]
     public async Task An_answer_longer_than_the_body_cap_is_refused()
     {
         var panel = FakePanel.Answering(_ => (HttpStatusCode.OK, "{\"data\":[],\"links\":{\"next\":null}}"));
