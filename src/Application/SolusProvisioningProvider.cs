@@ -5,6 +5,7 @@ using Hostpanel.Sdk.Plugins.Results;
 using Hostpanel.Sdk.Plugins.Store;
 using Hostpanel.Sdk.Plugins.VirtualServers;
 using Renrelia.Hostpanel.Plugins.SolusVm.Application.Interfaces;
+using Renrelia.Hostpanel.Plugins.SolusVm.Domain;
 using Renrelia.Hostpanel.Plugins.SolusVm.Infrastructure;
 using Renrelia.Hostpanel.Plugins.SolusVm.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.SolusVm.Infrastructure.Storage;
@@ -193,7 +194,7 @@ public sealed class SolusProvisioningProvider : ProvisioningProviderBase, IVirtu
     /// </summary>
     private string? ConfiguredLocation()
     {
-        return GetConfig("location")?.Trim();
+        return GetConfig(SolusConfigKeys.Location)?.Trim();
     }
 
     /// <summary>

@@ -36,19 +36,19 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult<SolusServer>> GetServerAsync(int id, CancellationToken ct)
     {
         var answer = await _sender
-            .SendAsync<SolusServerEnvelopeWire>(SolusCall.Get("get server", SolusPaths.Server(id)), ct)
+            .SendAsync<SolusServerEnvelopeWire>(SolusCall.Get(SolusOperations.GetServer, SolusPaths.Server(id)), ct)
             .ConfigureAwait(false);
         return answer.Failure is { } failure
             ? SolusResult<SolusServer>.Fail(failure)
-            : SolusResult<SolusServer>.Accept(Required(SolusWireMapper.ToServer(answer.Value!.Data), "get server"));
+            : SolusResult<SolusServer>.Accept(Required(SolusWireMapper.ToServer(answer.Value!.Data), SolusOperations.GetServer));
     }
 
     public async Task<SolusResult<IReadOnlyList<SolusServer>>> FindServersByNameAsync(string name, CancellationToken ct)
     {
         var answer = await ReadAllAsync<SolusServersWire, SolusServer>(
-            "find servers",
-            "servers",
-            new[] { new KeyValuePair<string, string>("filter[search]", name) },
+            SolusOperations.FindServers,
+            SolusPaths.Servers,
+            new[] { new KeyValuePair<string, string>(SolusQuery.Search, name) },
             SolusWireMapper.ToServerPage,
             ct).ConfigureAwait(false);
         return answer.Failure is { } failure
@@ -63,7 +63,7 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult<SolusPage<SolusServer>>> ListServersAsync(int page, CancellationToken ct)
     {
         var answer = await _sender
-            .SendAsync<SolusServersWire>(SolusCall.Get("list servers", "servers", PageArgument(page)), ct)
+            .SendAsync<SolusServersWire>(SolusCall.Get(SolusOperations.ListServers, SolusPaths.Servers, PageArgument(page)), ct)
             .ConfigureAwait(false);
         return answer.Failure is { } failure
             ? SolusResult<SolusPage<SolusServer>>.Fail(failure)
@@ -73,8 +73,8 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult<IReadOnlyList<VirtualServerPlan>>> ListPlansAsync(CancellationToken ct)
     {
         var answer = await ReadAllAsync<SolusPlansWire, VirtualServerPlan>(
-            "list plans",
-            "plans",
+            SolusOperations.ListPlans,
+            SolusPaths.Plans,
             Array.Empty<KeyValuePair<string, string>>(),
             SolusWireMapper.ToPlanPage,
             ct).ConfigureAwait(false);
@@ -87,8 +87,8 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(CancellationToken ct)
     {
         var answer = await ReadAllAsync<SolusOsImagesWire, VirtualServerImage>(
-            "list os images",
-            "os_images",
+            SolusOperations.ListImages,
+            SolusPaths.OsImages,
             Array.Empty<KeyValuePair<string, string>>(),
             SolusWireMapper.ToImagePage,
             ct).ConfigureAwait(false);
@@ -101,8 +101,8 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult<IReadOnlyList<VirtualServerLocation>>> ListLocationsAsync(CancellationToken ct)
     {
         var answer = await ReadAllAsync<SolusLocationsWire, VirtualServerLocation>(
-            "list locations",
-            "locations",
+            SolusOperations.ListLocations,
+            SolusPaths.Locations,
             Array.Empty<KeyValuePair<string, string>>(),
             SolusWireMapper.ToLocationPage,
             ct).ConfigureAwait(false);
@@ -123,16 +123,16 @@ internal sealed class SolusApiClient : ISolusApi
             server.OsVersionId,
             server.UserData);
         var answer = await _sender
-            .SendAsync<SolusServerEnvelopeWire>(SolusCall.Post("create server", "servers", wire), ct)
+            .SendAsync<SolusServerEnvelopeWire>(SolusCall.Post(SolusOperations.CreateServer, SolusPaths.Servers, wire), ct)
             .ConfigureAwait(false);
         return answer.Failure is { } failure
             ? SolusResult<SolusServer>.Fail(failure)
-            : SolusResult<SolusServer>.Accept(Required(SolusWireMapper.ToServer(answer.Value!.Data), "create server"));
+            : SolusResult<SolusServer>.Accept(Required(SolusWireMapper.ToServer(answer.Value!.Data), SolusOperations.CreateServer));
     }
 
     public async Task<SolusResult> StartAsync(int id, CancellationToken ct)
     {
-        var accepted = await _sender.SendAsync(SolusCall.Post("start", SolusPaths.ServerAction(id, "start")), ct).ConfigureAwait(false);
+        var accepted = await _sender.SendAsync(SolusCall.Post(SolusOperations.Start, SolusPaths.ServerAction(id, SolusPaths.Start)), ct).ConfigureAwait(false);
         // Status alone is not enough; the server must also have stopped processing.
         return await SettleAsync(accepted, id, server => server?.Status == SolusServerStatus.Started && !server.IsProcessing, ct).ConfigureAwait(false);
     }
@@ -140,7 +140,7 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult> StopAsync(int id, bool force, CancellationToken ct)
     {
         var accepted = await _sender
-            .SendAsync(SolusCall.Post("stop", SolusPaths.ServerAction(id, "stop"), new SolusStopWire(force)), ct)
+            .SendAsync(SolusCall.Post(SolusOperations.Stop, SolusPaths.ServerAction(id, SolusPaths.Stop), new SolusStopWire(force)), ct)
             .ConfigureAwait(false);
         return await SettleAsync(accepted, id, server => server?.Status == SolusServerStatus.Stopped && !server.IsProcessing, ct).ConfigureAwait(false);
     }
@@ -149,11 +149,11 @@ internal sealed class SolusApiClient : ISolusApi
     /// Restart returns once the request is accepted and does not wait for the server to come back.
     /// </summary>
     public Task<SolusResult> RestartAsync(int id, CancellationToken ct) => _sender.SendAsync(
-        SolusCall.Post("restart", SolusPaths.ServerAction(id, "restart"), new SolusStopWire(false)), ct);
+        SolusCall.Post(SolusOperations.Restart, SolusPaths.ServerAction(id, SolusPaths.Restart), new SolusStopWire(false)), ct);
 
     public async Task<SolusResult> DeleteServerAsync(int id, CancellationToken ct)
     {
-        var accepted = await _sender.SendAsync(SolusCall.Delete("delete server", SolusPaths.Server(id)), ct).ConfigureAwait(false);
+        var accepted = await _sender.SendAsync(SolusCall.Delete(SolusOperations.DeleteServer, SolusPaths.Server(id)), ct).ConfigureAwait(false);
         // Deletion counts as done only once the waiter passes no server.
         return await SettleAsync(accepted, id, server => server is null, ct).ConfigureAwait(false);
     }
@@ -161,7 +161,7 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult> ResizeAsync(int id, int planId, CancellationToken ct)
     {
         var accepted = await _sender
-            .SendAsync(SolusCall.Post("resize", SolusPaths.ServerAction(id, "resize"), new SolusResizeWire(planId, true)), ct)
+            .SendAsync(SolusCall.Post(SolusOperations.Resize, SolusPaths.ServerAction(id, SolusPaths.Resize), new SolusResizeWire(planId, true)), ct)
             .ConfigureAwait(false);
         return await SettleAsync(
             accepted,
@@ -173,7 +173,7 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult> ReinstallAsync(int id, int osVersionId, string? userData, CancellationToken ct)
     {
         var accepted = await _sender
-            .SendAsync(SolusCall.Post("reinstall", SolusPaths.ServerAction(id, "reinstall"),
+            .SendAsync(SolusCall.Post(SolusOperations.Reinstall, SolusPaths.ServerAction(id, SolusPaths.Reinstall),
                 new SolusReinstallWire(osVersionId, userData)), ct).ConfigureAwait(false);
         if (accepted.Failure is not null)
         {
@@ -187,13 +187,13 @@ internal sealed class SolusApiClient : ISolusApi
                 SolusPolling.ReinstallWait, ct).ConfigureAwait(false);
         return settled
             ? SolusResult.Accept()
-            : throw new SolusApiException(SolusApiFailureKind.Unsettled, "reinstall", "the reinstall did not end in time");
+            : throw new SolusApiException(SolusApiFailureKind.Unsettled, SolusOperations.Reinstall, "the reinstall did not end in time");
     }
 
     public async Task<SolusResult<VirtualServerRootPassword>> ResetPasswordAsync(int id, CancellationToken ct)
     {
         var answer = await _sender.SendAsync<SolusPasswordEnvelopeWire>(SolusCall.Post(
-            "reset password", SolusPaths.ServerAction(id, "reset_password"),
+            SolusOperations.ResetPassword, SolusPaths.ServerAction(id, SolusPaths.ResetPassword),
             new SolusResetPasswordWire(false)), ct).ConfigureAwait(false);
         if (answer.Failure is { } failure)
         {
@@ -204,7 +204,7 @@ internal sealed class SolusApiClient : ISolusApi
         // A success answer with a missing or empty password throws instead of returning an empty
         // password.
         return string.IsNullOrEmpty(next)
-            ? throw new SolusApiException(SolusApiFailureKind.Unexpected, "reset password", "the answer holds no password")
+            ? throw new SolusApiException(SolusApiFailureKind.Unexpected, SolusOperations.ResetPassword, "the answer holds no password")
             : SolusResult<VirtualServerRootPassword>.Accept(new VirtualServerRootPassword(next));
     }
 
@@ -224,7 +224,7 @@ internal sealed class SolusApiClient : ISolusApi
     }
 
     private static KeyValuePair<string, string> PageArgument(int page) =>
-        new("page", SolusIds.Format(page));
+        new(SolusQuery.Page, SolusIds.Format(page));
 
     /// <summary>
     /// A success answer without a server body throws instead of becoming a failure result.

@@ -32,7 +32,7 @@ internal sealed class SolusMarkStore : ISolusMarks
         if (present)
         {
             // The value is never read back; it only makes the key exist.
-            await _store.SetAsync(key, "1", ct);
+            await _store.SetAsync(key, SolusMarkKeys.SetValue, ct);
         }
         else
         {
