@@ -17,10 +17,10 @@ namespace Renrelia.Hostpanel.Plugins.SolusVm.Application;
 /// </summary>
 internal sealed class SolusLifecycleOperations
 {
-    private readonly Microsoft.Extensions.Logging.ILogger _logger;
+    private readonly ILogger _logger;
     private readonly ISolusMarks _marks;
 
-    public SolusLifecycleOperations(Microsoft.Extensions.Logging.ILogger logger, ISolusMarks marks) =>
+    public SolusLifecycleOperations(ILogger logger, ISolusMarks marks) =>
         (_logger, _marks) = (logger, marks);
 
     public async Task<ValueResult<VirtualServerInstance, PanelRefusalReason>> CreateAsync(

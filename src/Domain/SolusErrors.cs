@@ -1,4 +1,5 @@
 using System.Net;
+using Hostpanel.Sdk.Plugins.Enums;
 using Renrelia.Hostpanel.Plugins.SolusVm.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.SolusVm.Domain.Exceptions;
 using Renrelia.Hostpanel.Plugins.SolusVm.Infrastructure.Dtos;
@@ -46,10 +47,10 @@ public static class SolusErrors
     ///     Only access denial and rejection become refusal reasons; every other failure surfaces as a
     ///     system error via <see cref="SolusApiException"/>.
     /// </remarks>
-    public static global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason ToRefusal(this SolusFailure failure) => failure switch
+    public static PanelRefusalReason ToRefusal(this SolusFailure failure) => failure switch
     {
-        SolusFailure.AccessDenied => global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.CredentialRejected,
-        SolusFailure.Rejected => global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.NameTaken,
+        SolusFailure.AccessDenied => PanelRefusalReason.CredentialRejected,
+        SolusFailure.Rejected => PanelRefusalReason.NameTaken,
         _ => throw new SolusApiException(
             SolusApiFailureKind.Unexpected,
             "the panel answered something that is no refusal where a refusal was expected"),

@@ -1,5 +1,4 @@
 using Hostpanel.Sdk.Plugins.Diagnostics;
-using Participant = Hostpanel.Sdk.Plugins.Diagnostics.RedactionParticipantAttribute;
  
 namespace Renrelia.Hostpanel.Plugins.SolusVm.Domain;
  
@@ -11,7 +10,7 @@ namespace Renrelia.Hostpanel.Plugins.SolusVm.Domain;
 /// <param name="Password">The access secret handed to the panel alongside the create.</param>
 /// <param name="ServiceId">The HostPanel service identifier, written as a placement custom-data field.</param>
 /// <param name="UserData">Optional cloud-init user data base64, written as a placement custom-data field.</param>
-[Participant]
+[RedactionParticipant]
 public sealed record SolusNewServer(
     string Name,
     int PlanId,

@@ -260,7 +260,7 @@ internal sealed class SolusApiClient : ISolusApi
     {
         var items = new List<TItem>();
         // Listings always start at page 1.
-        var next = (int?)1;
+        int? next = 1;
         var read = 0;
         while (next is { } page)
         {

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net.Http.Headers;
+using Hostpanel.Sdk.Plugins.Provisioning;
 
 namespace Renrelia.Hostpanel.Plugins.SolusVm.Infrastructure.Configuration;
 
@@ -39,7 +40,7 @@ public sealed class SolusEndpoint
     /// </summary>
     /// <param name="server">The panel the spec names; its protocol must be the secure one.</param>
     /// <returns>The endpoint, or <c>null</c> where any coordinate is unusable.</returns>
-    public static SolusEndpoint? TryCreate(global::Hostpanel.Sdk.Plugins.Provisioning.PanelServerConnection server)
+    public static SolusEndpoint? TryCreate(PanelServerConnection server)
     {
         // The token must be non-blank before its characters are scanned. The short-circuit makes
         // the null-forgiving read below safe only after that check passes.
