@@ -30,7 +30,7 @@ internal sealed class SolusPowerOperations
     /// <summary>
     /// Starts the service's SolusVM container.
     /// </summary>
-    /// <param name="api">The SolusCP call on both the wire and in tests.</param>
+    /// <param name="api">The SolusVM API, on the wire or in tests.</param>
     /// <param name="service">The service being acted on.</param>
     /// <param name="ct">A token that cancels the call.</param>
     /// <returns>The outcome of the call.</returns>
@@ -71,7 +71,7 @@ internal sealed class SolusPowerOperations
     /// <summary>
     /// Stops the service's SolusVM container with an ordinary shutdown.
     /// </summary>
-    /// <param name="api">The SolusCP call on both the wire and in tests.</param>
+    /// <param name="api">The SolusVM API, on the wire or in tests.</param>
     /// <param name="service">The service being acted on.</param>
     /// <param name="ct">A token that cancels the call.</param>
     /// <returns>The outcome of the call.</returns>
@@ -82,7 +82,7 @@ internal sealed class SolusPowerOperations
     /// Cuts the service's SolusVM container off with a power-off, skipping the
     /// operating system's own shutdown.
     /// </summary>
-    /// <param name="api">The SolusCP call on both the wire and in tests.</param>
+    /// <param name="api">The SolusVM API, on the wire or in tests.</param>
     /// <param name="service">The service being acted on.</param>
     /// <param name="ct">A token that cancels the call.</param>
     /// <returns>The outcome of the call.</returns>
@@ -128,7 +128,7 @@ internal sealed class SolusPowerOperations
     /// Restarts the service's SolusVM container. A container that is stopped is refused
     /// rather than started.
     /// </summary>
-    /// <param name="api">The SolusCP call on both the wire and in tests.</param>
+    /// <param name="api">The SolusVM API, on the wire or in tests.</param>
     /// <param name="service">The service being acted on.</param>
     /// <param name="ct">A token that cancels the call.</param>
     /// <returns>The outcome of the call.</returns>
@@ -172,7 +172,7 @@ internal sealed class SolusPowerOperations
     /// Suspends the service: records the mark and first holds the container off when it
     /// was left running.
     /// </summary>
-    /// <param name="api">The SolusCP call on both the wire and in tests.</param>
+    /// <param name="api">The SolusVM API, on the wire or in tests.</param>
     /// <param name="service">The service being acted on.</param>
     /// <param name="ct">A token that cancels the call.</param>
     /// <returns>The outcome of the call.</returns>
@@ -227,7 +227,7 @@ internal sealed class SolusPowerOperations
     /// Lifts a suspension. The mark is the whole of it: the container is left for the
     /// client to start again rather than restarted here.
     /// </summary>
-    /// <param name="api">The SolusCP call on both the wire and in tests.</param>
+    /// <param name="api">The SolusVM API, on the wire or in tests.</param>
     /// <param name="service">The service being acted on.</param>
     /// <param name="ct">A token that cancels the call.</param>
     /// <returns>The outcome of the call.</returns>

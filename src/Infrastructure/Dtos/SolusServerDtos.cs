@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Renrelia.Hostpanel.Plugins.SolusVm.Infrastructure.Dtos;
 
 /// <summary>
-/// Wire envelope for <c>GET /api/client/vps</c> — the list-vps response
+/// Wire envelope for <c>GET /api/v1/servers</c> — the server-list response
 /// shape: snake-case <c>data</c> + <c>links</c> envelope. Every row
 /// arrives in <see cref="Data"/> with the same shape.
 /// </summary>
