@@ -211,7 +211,7 @@ internal sealed class SolusApiClient : ISolusApi
     public async Task<SolusResult<VirtualServerConsole>> OpenConsoleAsync(int id, CancellationToken ct)
     {
         var answer = await _sender.SendAsync<SolusConsoleEnvelopeWire>(
-            SolusCall.Post("open console", SolusPaths.ServerAction(id, "vnc_up")), ct).ConfigureAwait(false);
+            SolusCall.Post(SolusOperations.OpenConsole, SolusPaths.ServerAction(id, SolusPaths.Console)), ct).ConfigureAwait(false);
         if (answer.Failure is { } failure)
         {
             return SolusResult<VirtualServerConsole>.Fail(failure);
@@ -219,7 +219,7 @@ internal sealed class SolusApiClient : ISolusApi
 
         var url = answer.Value.Data?.Url;
         return string.IsNullOrEmpty(url)
-            ? throw new SolusApiException(SolusApiFailureKind.Unexpected, "open console", "the answer holds no address")
+            ? throw new SolusApiException(SolusApiFailureKind.Unexpected, SolusOperations.OpenConsole, "the answer holds no address")
             : SolusResult<VirtualServerConsole>.Accept(new VirtualServerConsole(url));
     }
 

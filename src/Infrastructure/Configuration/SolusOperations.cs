@@ -24,4 +24,5 @@ public static class SolusOperations
     public const string Resize = "resize";
     public const string Reinstall = "reinstall";
     public const string ResetPassword = "reset password";
+    public const string OpenConsole = "open console";
 }

@@ -41,6 +41,9 @@ public static class SolusPaths
     /// <summary>The access-secret replacement action, a POST.</summary>
     public const string ResetPassword = "reset_password";
 
+    /// <summary>The VNC console action, a POST.</summary>
+    public const string Console = "vnc_up";
+
     /// <summary>The path of one server.</summary>
     /// <param name="id">The server's panel identifier.</param>
     /// <returns>The path beneath <see cref="Servers">the collection</see>.</returns>
